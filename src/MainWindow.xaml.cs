@@ -220,7 +220,7 @@ namespace update_ap
             {
                 label3.Content = "文件大小：" + Math.Round(dfilesize, 2).ToString() + " KB";
             }
-            double dscale = 1.0 / 1024;
+            double dscale = e.SpeedInBytes * 1.0 / 1024;
             if (dscale > 1000)
             {
                 dscale = dscale * 1.0 / 1024;
@@ -231,7 +231,7 @@ namespace update_ap
                 label2.Content = "下载速度：" + Math.Round(dscale, 2).ToString() + " KB/S";
             }
 
-            label.Content = "下载进度：" + downloader.RemainingRangeStart.ToString() + " %";
+            label.Content = "下载进度：" + e.Progress.ToString() + " %";
         }
 
         private void Window_Closed(object sender, EventArgs e)
