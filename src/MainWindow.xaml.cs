@@ -36,6 +36,10 @@ namespace update_ap
             try
             {
                 strad = getnetdate();
+                if (Array.TrueForAll(strad, s => s == "-1"))  //线上配置文件读取失败时全为 -1
+                {
+                    throw new WebException();
+                }
             }
             catch (Exception)
             {
