@@ -395,16 +395,16 @@ namespace update_ap
             httpReq.Accept = "*/*";
             httpReq.KeepAlive = true;
             httpReq.Headers.Add("Accept-Language", "zh-cn,en-us;q=0.5");
-            HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse();
-           
-                System.IO.Stream respStream = httpResp.GetResponseStream();
-                System.IO.StreamReader respStreamReader = new System.IO.StreamReader(respStream, Encoding.GetEncoding("utf-8"));
+            using (HttpWebResponse httpResp = (HttpWebResponse)httpReq.GetResponse())
+            using (System.IO.Stream respStream = httpResp.GetResponseStream())
+            using (System.IO.StreamReader respStreamReader = new System.IO.StreamReader(respStream, Encoding.GetEncoding("utf-8")))
+            {
                 string rester = respStreamReader.ReadToEnd();
                 respStreamReader.Close();
                 respStream.Close();
                 httpResp.Close();
                 return rester;
-        
+            }
         }
     }
 }
