@@ -19,7 +19,7 @@ namespace update_ap
             InitializeComponent();
 
         }
-        String[] strad;
+        String[] netData;
         private HttpDownloader downloader;
         private void Window_Activated(object sender, EventArgs e)
         {
@@ -35,8 +35,8 @@ namespace update_ap
             // 读取线上配置文件
             try
             {
-                strad = getnetdate();
-                if (Array.TrueForAll(strad, s => s == "-1"))  //线上配置文件读取失败时全为 -1
+                netData = GetNetData();
+                if (Array.TrueForAll(netData, s => s == "-1"))  //线上配置文件读取失败时全为 -1
                 {
                     throw new WebException();
                 }
@@ -57,11 +57,11 @@ namespace update_ap
                 System.IO.Directory.CreateDirectory(System.Windows.Forms.Application.StartupPath + "\\temp");
             }
 
-            string a1 = strad[9];
+            string a1 = netData[9];
             //获取更新日志
             try
             {
-                a1 = GetHttpWebRequest(strad[9].Trim());
+                a1 = GetHttpWebRequest(netData[9].Trim());
                 textBox.Text = a1;
                 
             }
@@ -70,13 +70,13 @@ namespace update_ap
                 textBox.Text = "读取更新日志文件失败";
             }
 
-            string url = strad[6]; //在线更新方式
+            string url = netData[6]; //在线更新方式
 
 
             //线上完整包版本不低于传入的版本时，改用2号通道
-            if (Convert.ToInt32(strad[10].Trim()) >= Convert.ToInt32(ProgramWPF.InputArgu[1].Trim()) && ProgramWPF.InputArgu[1] != "-1")
+            if (Convert.ToInt32(netData[10].Trim()) >= Convert.ToInt32(ProgramWPF.InputArgu[1].Trim()) && ProgramWPF.InputArgu[1] != "-1")
             {
-                url = strad[11];  //2号通道
+                url = netData[11];  //2号通道
             }
 
             
@@ -106,11 +106,11 @@ namespace update_ap
         {
             label2.Content = "下载速度：0 KB/S";
             //下载成功操作   解压缩后 替换本体文件  退出自身 启动播放器 并退出update.exe
-            ZipHelper ful = new ZipHelper();
+            ZipHelper zipHelper = new ZipHelper();
             string filename = System.Windows.Forms.Application.StartupPath + "\\temp\\update.zip";
 
 
-            ful.UnZip(filename, System.Windows.Forms.Application.StartupPath + "\\temp");
+            zipHelper.UnZip(filename, System.Windows.Forms.Application.StartupPath + "\\temp");
             //需要处理自更新问题
 
             if (File.Exists(System.Windows.Forms.Application.StartupPath + "\\update-ap.exe")
@@ -149,11 +149,11 @@ namespace update_ap
             this.Hide();
 
 
-            System.Diagnostics.Process hurl = new System.Diagnostics.Process();
+            System.Diagnostics.Process player = new System.Diagnostics.Process();
             try
             {
-                hurl.StartInfo.FileName = System.Windows.Forms.Application.StartupPath + "\\BlackBird-Player.exe";
-                hurl.Start();
+                player.StartInfo.FileName = System.Windows.Forms.Application.StartupPath + "\\BlackBird-Player.exe";
+                player.Start();
             }
             catch
             {
@@ -224,15 +224,15 @@ namespace update_ap
             {
                 label3.Content = "文件大小：" + Math.Round(dfilesize, 2).ToString() + " KB";
             }
-            double dscale = e.SpeedInBytes * 1.0 / 1024;
-            if (dscale > 1000)
+            double dspeed = e.SpeedInBytes * 1.0 / 1024;
+            if (dspeed > 1000)
             {
-                dscale = dscale * 1.0 / 1024;
-                label2.Content = "下载速度：" + Math.Round(dscale, 2).ToString() + " MB/S";
+                dspeed = dspeed * 1.0 / 1024;
+                label2.Content = "下载速度：" + Math.Round(dspeed, 2).ToString() + " MB/S";
             }
             else
             {
-                label2.Content = "下载速度：" + Math.Round(dscale, 2).ToString() + " KB/S";
+                label2.Content = "下载速度：" + Math.Round(dspeed, 2).ToString() + " KB/S";
             }
 
             label.Content = "下载进度：" + e.Progress.ToString() + " %";
@@ -301,7 +301,7 @@ namespace update_ap
 
             Directory.Delete(dir, true);
         }
-        public string[] getnetdate() //获取网络数据
+        public string[] GetNetData() //获取网络数据
         {
             string[] a = new string[12];
             try
@@ -399,11 +399,11 @@ namespace update_ap
             using (System.IO.Stream respStream = httpResp.GetResponseStream())
             using (System.IO.StreamReader respStreamReader = new System.IO.StreamReader(respStream, Encoding.GetEncoding("utf-8")))
             {
-                string rester = respStreamReader.ReadToEnd();
+                string html = respStreamReader.ReadToEnd();
                 respStreamReader.Close();
                 respStream.Close();
                 httpResp.Close();
-                return rester;
+                return html;
             }
         }
     }
