@@ -57,12 +57,10 @@ namespace update_ap
                 System.IO.Directory.CreateDirectory(System.Windows.Forms.Application.StartupPath + "\\temp");
             }
 
-            string a1 = netData[9];
             //获取更新日志
             try
             {
-                a1 = GetHttpWebRequest(netData[9].Trim());
-                textBox.Text = a1;
+                textBox.Text = GetHttpWebRequest(netData[9].Trim());
                 
             }
             catch (Exception)
@@ -186,7 +184,7 @@ namespace update_ap
 
                 files.ForEach(c =>
                 {
-                    string destFile = Path.Combine(new string[] { destPath, Path.GetFileName(c) });
+                    string destFile = Path.Combine(destPath, Path.GetFileName(c));
 
                     if (System.IO.File.Exists(destFile))
                     {
@@ -200,7 +198,7 @@ namespace update_ap
                  List<string> folders = new List<string>(Directory.GetDirectories(sourcePath));
 
                 folders.ForEach(c => {
-                    string destDir = Path.Combine(new string[] { destPath, Path.GetFileName(c) });
+                    string destDir = Path.Combine(destPath, Path.GetFileName(c));
                     MoveFolder(c, destDir);
                 }); 
 
@@ -217,7 +215,7 @@ namespace update_ap
             double dfilesize = downloader.TotalBytesReceived * 1.0 / 1024;
             if (dfilesize > 1000)
             {
-                dfilesize = dfilesize * 1.0 / 1024;
+                dfilesize = dfilesize / 1024;
                 label3.Content = "文件大小：" + Math.Round(dfilesize, 2).ToString() + " MB";
             }
             else
@@ -227,7 +225,7 @@ namespace update_ap
             double dspeed = e.SpeedInBytes * 1.0 / 1024;
             if (dspeed > 1000)
             {
-                dspeed = dspeed * 1.0 / 1024;
+                dspeed = dspeed / 1024;
                 label2.Content = "下载速度：" + Math.Round(dspeed, 2).ToString() + " MB/S";
             }
             else
